@@ -55,3 +55,12 @@ internal sealed class TunnelHealth
     [JsonPropertyName("detail")]
     public string Detail { get; init; } = string.Empty;
 }
+
+internal sealed class ProfileSummary
+{
+    [JsonPropertyName("id")]
+    public string Id { get; init; } = string.Empty;
+
+    [JsonPropertyName("name")]
+    public string Name { get; init; } = string.Empty;
+}

@@ -213,3 +213,24 @@ internal sealed class AddonMap
     [JsonPropertyName("qwdtt")]
     public AddonState? Qwdtt { get; init; }
 }
+
+internal sealed class AddonState
+{
+    [JsonPropertyName("available")]
+    public bool Available { get; init; }
+
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; init; }
+
+    [JsonPropertyName("can_buy")]
+    public bool CanBuy { get; init; }
+
+    [JsonPropertyName("price_rub")]
+    public decimal PriceRub { get; init; }
+
+    [JsonPropertyName("amount_rub")]
+    public decimal AmountRub { get; init; }
+
+    [JsonPropertyName("price")]
+    public decimal Price { get; init; }
+}

@@ -19,6 +19,13 @@ internal sealed class DesktopTrayNoticeEventArgs : EventArgs
     public DesktopTrayNoticeKind Kind { get; }
 }
 
+internal enum DesktopTrayNoticeKind
+{
+    Info,
+    Warning,
+    Error
+}
+
 /// <summary>
 /// A small System.Windows.Forms notification-area icon with a context menu: double-click
 /// or a balloon click opens the application, and the menu offers toggle, diagnostics and exit commands.

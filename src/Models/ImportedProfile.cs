@@ -1,0 +1,3 @@
+namespace BelriRel.App.Models;
+
+internal sealed record ImportedProfile(string Id, string Name, string ConfigText, string Mode);
