@@ -186,21 +186,15 @@ public partial class MainWindow : Window
     }
 
     // Purchases
-    private async void BuyPlan_Click(object sender, RoutedEventArgs e)
-    {
-        if (await _viewModel.BuyPlanAsync())
-            OpenInBrowser(_viewModel.PaymentUrl);
-    }
+    private async void BuyPlan_Click(object sender, RoutedEventArgs e) => await OpenPaymentAsync(_viewModel.BuyPlanAsync());
 
-    private async void Renew_Click(object sender, RoutedEventArgs e)
-    {
-        if (await _viewModel.RenewSelectedConfigAsync())
-            OpenInBrowser(_viewModel.PaymentUrl);
-    }
+    private async void Renew_Click(object sender, RoutedEventArgs e) => await OpenPaymentAsync(_viewModel.RenewSelectedConfigAsync());
 
-    private async void BuyAddon_Click(object sender, RoutedEventArgs e)
+    private async void BuyAddon_Click(object sender, RoutedEventArgs e) => await OpenPaymentAsync(_viewModel.BuyQwdttAddonAsync());
+
+    private async Task OpenPaymentAsync(Task<bool> created)
     {
-        if (await _viewModel.BuyQwdttAddonAsync())
+        if (await created)
             OpenInBrowser(_viewModel.PaymentUrl);
     }
 
