@@ -108,8 +108,23 @@ internal sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     public string ErrorMessage { get => _errorMessage; set => Set(ref _errorMessage, value); }
 
     // VPN service
-    public bool ServiceAvailable { get => _serviceAvailable; private set => Set(ref _serviceAvailable, value); }
-    public string Phase { get => _phase; private set => Set(ref _phase, value); }
+    public bool ServiceAvailable
+    {
+        get => _serviceAvailable;
+        private set { if (Set(ref _serviceAvailable, value)) OnPropertyChanged(nameof(CanToggle)); }
+    }
+
+    public string Phase
+    {
+        get => _phase;
+        private set
+        {
+            if (!Set(ref _phase, value)) return;
+            OnPropertyChanged(nameof(IsConnected));
+            OnPropertyChanged(nameof(ToggleLabel));
+        }
+    }
+
     public string PhaseLabel { get => _phaseLabel; private set => Set(ref _phaseLabel, value); }
     public string ProfileName { get => _profileName; private set => Set(ref _profileName, value); }
     public string LastError { get => _lastError; private set => Set(ref _lastError, value); }
@@ -270,7 +285,6 @@ internal sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             ServiceAvailable = false;
             PhaseLabel = "Служба BELRIREL недоступна";
             LastError = exception.Message;
-            OnPropertyChanged(nameof(CanToggle));
         }
     }
 
@@ -336,9 +350,6 @@ internal sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             "error" or "failed" => "Ошибка",
             _ => state.Phase
         };
-        OnPropertyChanged(nameof(IsConnected));
-        OnPropertyChanged(nameof(ToggleLabel));
-        OnPropertyChanged(nameof(CanToggle));
 
         if (changed && _stateSeen && ShowConnectionNotifications)
         {
