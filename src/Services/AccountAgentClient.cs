@@ -197,6 +197,11 @@ internal sealed class AccountAgentClient : ISupportClient, IAsyncDisposable
             ResetProcess();
             throw new TimeoutException("Компонент аккаунта BELRIREL не ответил вовремя.");
         }
+        catch (OperationCanceledException) when (acquired && token.IsCancellationRequested)
+        {
+            ResetProcess();
+            throw;
+        }
         finally
         {
             if (acquired)

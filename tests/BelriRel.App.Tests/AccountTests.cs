@@ -62,4 +62,17 @@ public sealed class AccountTests
         Assert.EndsWith(code, viewModel.TelegramDeepLink);
         Assert.StartsWith("https://", viewModel.TelegramDeepLink);
     }
+
+    [Fact]
+    public async Task RequestCancelledBeforeTheAgentReplies_LeavesNoStaleReplyForTheNextRequest()
+    {
+        await using var agent = new AccountAgentClient();
+        using var cancellation = new CancellationTokenSource();
+        var pending = agent.GetStateAsync(cancellation.Token);
+        cancellation.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => pending);
+
+        var response = await agent.RegisterAsync($"user-{Guid.NewGuid():N}@example.org", Harness.Password, Harness.Captcha, CancellationToken.None);
+        Assert.True(response.Ok);
+    }
 }
