@@ -332,16 +332,10 @@ internal sealed class NotificationItem
     public string DisplayBody => Body.Trim();
 
     [JsonIgnore]
-    public string DisplayPreview
-    {
-        get
-        {
-            var body = DisplayBody;
-            return string.Join(" ", body.Split(
-                new[] { '\r', '\n' },
-                StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
-        }
-    }
+    public string DisplayPreview =>
+        string.Join(" ", DisplayBody.Split(
+            new[] { '\r', '\n' },
+            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
 
     [JsonIgnore]
     public string DisplayDate =>
